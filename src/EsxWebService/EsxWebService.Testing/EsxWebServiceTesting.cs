@@ -130,6 +130,45 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             return CreateNetwork(morId, name, accessible);
         }
 
+        private static ObjectContent CreateResourcePool(string morId, string name, string overallStatus,
+            ManagedObjectReference[] virtualMachines)
+        {
+            ManagedObjectReference moRef = new ManagedObjectReference();
+            moRef.type = EsxWebServiceConstants.ManagedObjectReferenceType.ResourcePool.ToString();
+            moRef.Value = morId;
+
+            ObjectContent objectContent = new ObjectContent()
+            {
+                obj = moRef,
+                propSet = new DynamicProperty[] {
+                    new DynamicProperty() { name = "name", val = name },
+                    new DynamicProperty() { name = "overallStatus", val = overallStatus },
+                    new DynamicProperty() { name = "vm", val = virtualMachines }}
+            };
+
+            return objectContent;
+        }
+
+        private static ObjectContent CreateResourcePool1()
+        {
+            string morId = "resgroup-1";
+            string name = "Resources";
+            string overallStatus = "green";
+            ManagedObjectReference[] virtualMachines = new ManagedObjectReference[] { CreateVirtualMachine1().obj };
+
+            return CreateResourcePool(morId, name, overallStatus, virtualMachines);
+        }
+
+        private static ObjectContent CreateResourcePool2()
+        {
+            string morId = "resgroup-2";
+            string name = "Test Pool";
+            string overallStatus = "yellow";
+            ManagedObjectReference[] virtualMachines = new ManagedObjectReference[] { CreateVirtualMachine2().obj };
+
+            return CreateResourcePool(morId, name, overallStatus, virtualMachines);
+        }
+
         private static ObjectContent CreateHost(string morId, string name, 
             string overallStatus, int numCpuCores, int hz,
             ManagedObjectReference[] datastores, ManagedObjectReference[] networks)
@@ -320,6 +359,22 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             return inventory.ToXmlString();
         }
 
+        public static string GetTestInventoryXmlForResourcePools(this EsxWebService esxWebService)
+        {
+            EsxWebServiceXmlInventory inventory = new EsxWebServiceXmlInventory();
+
+            XmlNode datacenter1Node = inventory.AppendDatacenter(CreateDatacenter("datacenter-1", "MELBOURNE"));
+            XmlNode datacenter2Node = inventory.AppendDatacenter(CreateDatacenter("datacenter-2", "SYDNEY"));
+
+            ObjectContent[] objectContentArray = new ObjectContent[] { CreateResourcePool1() };
+            inventory.AppendObjectContentArray(objectContentArray, datacenter1Node);
+
+            objectContentArray = new ObjectContent[] { CreateResourcePool2() };
+            inventory.AppendObjectContentArray(objectContentArray, datacenter2Node);
+
+            return inventory.ToXmlString();
+        }
+
         public static string GetTestInventoryXmlForVirtualMachines(this EsxWebService esxWebService)
         {
             EsxWebServiceXmlInventory inventory = new EsxWebServiceXmlInventory();
@@ -341,6 +396,15 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         #endregion
 
         #region Performance Extension Methods
+
+        /// <summary>
+        /// The folder of the recorded ESX answers that the performance test XML is made from: the environment variable
+        /// ESXWEBSERVICE_TEST_DATA where it is set
+        /// </summary>
+        private static string TestDataFolder
+        {
+            get { return Environment.GetEnvironmentVariable("ESXWEBSERVICE_TEST_DATA") ?? @"C:\Monitor Suite\4\DDK\Plugins\DatasourceESX\7.5\Test\"; }
+        }
 
         /// <summary>
         /// Creates an in memory performance XML document for VMs based upon test data passed as inputs
@@ -369,8 +433,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 case VMPerformanceTestType.SingleTimestampSingleVM:
                 case VMPerformanceTestType.SingleTimestampMultipleVMs:
 
-                    fileName = string.Format(
-                        @"C:\Monitor Suite\4\DDK\Plugins\DatasourceESX\7.5\Test\EsxPerformance[{0}].xml", vmTestType.ToString());
+                    fileName = Path.Combine(TestDataFolder, string.Format(
+                        "EsxPerformance[{0}].xml", vmTestType.ToString()));
 
                     xml = File.ReadAllText(fileName);
                     perfEntityMetricBaseArray = new EsxWebServiceXmlTesting().XmlToPerfEntityMetricArray(xml);
@@ -521,7 +585,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
         private static PerfCounterInfo[] CreateEsxPerformanceMonitorPerformanceCounters()
         {
-            string fileName = @"C:\Monitor Suite\4\DDK\Plugins\DatasourceESX\7.5\Test\EsxPerfCounterInfo.xml";
+            string fileName = Path.Combine(TestDataFolder, "EsxPerfCounterInfo.xml");
 
             string xml = File.ReadAllText(fileName);
             PerfCounterInfo[] perfCounterInfoArray = new EsxWebServiceXmlTesting().XmlToPerfCounterInfoArray(xml);
@@ -531,7 +595,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
         private static PerfMetricId[] CreateEsxPerformanceMonitorMetrics()
         {
-            string fileName = @"C:\Monitor Suite\4\DDK\Plugins\DatasourceESX\7.5\Test\EsxPerfMetricIds.xml";
+            string fileName = Path.Combine(TestDataFolder, "EsxPerfMetricIds.xml");
 
             string xml = File.ReadAllText(fileName);
             PerfMetricId[] perfMetricIdArray = new EsxWebServiceXmlTesting().XmlToPerfMetricIdArray(xml);

@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using System.Xml;
 using LorleFen.Spotlight.DatasourceEsx;
-using LorleFen.Spotlight.DatasourceEsx.Topology;
 using Vim25Api;
 
 namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
