@@ -118,7 +118,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             }
             catch (Exception ex)
             {
-                EsxWebService.WriteTrace(String.Format("  ERROR: {0}", ex.GetFullExceptionText()));
+                string errorText = ex.GetFullExceptionText();
+                EsxWebService.WriteTrace(String.Format("  ERROR: {0}", errorText));
 
                 bool errorIsANetworkError = false;
                 for (Exception e = ex; e != null; e = e.InnerException)
@@ -127,7 +128,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 }
                 if (ExternalEventHandler != null)
                 {
-                    ExternalEventHandler.OnError(ex.GetFullExceptionText(), errorIsANetworkError);
+                    ExternalEventHandler.OnError(errorText, errorIsANetworkError);
                 }
             }
         }
