@@ -7,7 +7,8 @@ namespace LorleFen.Shared.Common
 {
     internal class QTraceFile : IQTraceFile
     {
-        object o = new object();
+        // One lock for every trace file: they may share one file
+        static object o = new object();
 
 		public QTraceFile(QTrace syvetoTrace, string name)
 		{
@@ -53,7 +54,7 @@ namespace LorleFen.Shared.Common
                     string threadInfo = "";
                     if (includeThreadInfo)
                     {
-                        threadInfo = Thread.CurrentThread.ManagedThreadId.ToString() + " | " + DateTime.Now.ToString("dd/MMM/yyyy hh:mm:ss:fffffff") + " | ";
+                        threadInfo = Thread.CurrentThread.ManagedThreadId.ToString() + " | " + DateTime.Now.ToString("dd/MMM/yyyy HH:mm:ss:fffffff") + " | ";
                     }
                     byte[] writeText = new UTF8Encoding(true).GetBytes(threadInfo + new string(' ', this.indent) + msg + "\r\n");
                     this.fileStream.Write(writeText, 0, writeText.Length);

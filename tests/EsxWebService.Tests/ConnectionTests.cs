@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Security;
 using System.Web.Services.Protocols;
 using LorleFen.Spotlight.DatasourceEsx.EsxWebService;
 using Xunit;
@@ -17,6 +19,17 @@ namespace EsxWebService.Tests
             Assert.Equal(StandIn.Url(StandIn.InventoryFile), service.EsxWebServiceLogonURL);
             Assert.Equal(StandIn.UserName, service.EsxWebServiceLogonUserName);
             Assert.InRange(service.GetLoginTime(), DateTime.Now.AddMinutes(-1), DateTime.Now);
+        }
+
+        [Fact]
+        public void Services_AcceptOnlyServerCertificatesThatValidate()
+        {
+            StandIn.CreateService();
+            RemoteCertificateValidationCallback validation = ServicePointManager.ServerCertificateValidationCallback;
+
+            Assert.False(validation(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(validation(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.True(validation(null, null, null, SslPolicyErrors.None));
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using LorleFen.Spotlight.DatasourceEsx.EsxWebService;
 using Xunit;
@@ -52,6 +54,20 @@ namespace EsxWebService.Tests
             XmlElement ready = (XmlElement)sample.SelectSingleNode("VirtualMachine[@ManagedObjectReferenceId='vm-4904']/Metric[@MetricKey='ready']");
             Assert.Equal("percent", ready.GetAttribute("Unit"));
             Assert.Equal("3.05", ready.SelectSingleNode("Value[not(@Instance)]").InnerText);
+
+            // Numbers are written with a point where the locale's decimal separator is a comma
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                multiple = StandIn.Load(testing.GetTestPerformanceXmlForVirtualMachines(VMPerformanceTestType.SingleTimestampMultipleVMs));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal("3.05", multiple.SelectSingleNode("//VirtualMachine[@ManagedObjectReferenceId='vm-4904']/Metric[@MetricKey='ready']/Value[not(@Instance)]").InnerText);
+            Assert.Equal(sample.Attributes["Timestamp"].Value, multiple.SelectSingleNode("//Sample/@Timestamp").Value);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
+using LorleFen.Shared.Common;
 using LorleFen.Spotlight.DatasourceEsx.EsxWebService;
 using Xunit;
 
@@ -22,6 +24,25 @@ namespace EsxWebService.Tests
             Assert.Contains("IEsxWebService.Connect() - Start", trace);
             Assert.Contains("ESX WebService login successful", trace);
             Assert.Contains("a message from the host", trace);
+        }
+
+        [Fact]
+        public void SetTracing_SharesTheFileWithTheHostsOwnTrace_FromSeveralThreadsAtOnce()
+        {
+            string traceFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
+            IEsxWebService service = StandIn.CreateService();
+            service.SetTracing(true, traceFile);
+            IQTraceFile hostTrace = QTrace.GetTraceFile("Host");
+
+            Parallel.For(0, 400, i =>
+            {
+                if (i % 2 == 0)
+                    service.Testing.AddToTrace("from the service");
+                else
+                    hostTrace.AddMessage("from the host");
+            });
+
+            Assert.Equal(400, File.ReadAllLines(traceFile).Length);
         }
     }
 }

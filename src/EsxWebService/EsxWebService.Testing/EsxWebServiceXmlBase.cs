@@ -90,8 +90,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             {
                 modifiedNameValue = modifiedNameValue.Replace("%2f", "/");
                 modifiedNameValue = modifiedNameValue.Replace("%2F", "/");
-                modifiedNameValue = modifiedNameValue.Replace("%5c", "/");
-                modifiedNameValue = modifiedNameValue.Replace("%5C", "/");
+                modifiedNameValue = modifiedNameValue.Replace("%5c", "\\");
+                modifiedNameValue = modifiedNameValue.Replace("%5C", "\\");
                 modifiedNameValue = modifiedNameValue.Replace("%25", "%");
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using System.Reflection;
 using System.Collections.Generic;
@@ -189,7 +190,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                         {
                             if (val is System.DateTime)
                             {
-                                xmlNodeProp.InnerText = ((DateTime)val).ToOADate().ToString();
+                                xmlNodeProp.InnerText = ((DateTime)val).ToOADate().ToString(CultureInfo.InvariantCulture);
                             }
                             else
                             {
@@ -199,7 +200,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                         else if (propInfo.PropertyType.IsArray)
                         {
                             AddAttributeToNode(xmlNodeProp, "IsArray", "true");
-                            bool propIsOfPrimitiveType = propInfo.PropertyType.GetElementType().IsPrimitive;
+                            Type elementType = propInfo.PropertyType.GetElementType();
+                            bool propIsOfPrimitiveType = elementType.IsPrimitive || elementType.IsEnum || elementType == typeof(string) || elementType == typeof(DateTime);
                             foreach (object arrayItem in val as Array)
                             {
                                 XmlNode xmlNodePropArray = doc.CreateElement(propInfo.Name);
@@ -209,7 +211,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                                 {
                                     if (propInfo.PropertyType.GetElementType() == typeof(DateTime))
                                     {
-                                        xmlNodePropArray.InnerText = ((DateTime)arrayItem).ToOADate().ToString();
+                                        xmlNodePropArray.InnerText = ((DateTime)arrayItem).ToOADate().ToString(CultureInfo.InvariantCulture);
                                     }
                                     else
                                     {
@@ -248,8 +250,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                     {
                         if (propInfo.PropertyType.IsArray)
                         {
-                            bool propIsOfPrimitiveType =
-                                propInfo.PropertyType.GetElementType().IsPrimitive;
+                            Type elementType = propInfo.PropertyType.GetElementType();
+                            bool propIsOfPrimitiveType = elementType.IsPrimitive || elementType == typeof(string);
                             XmlNodeList xmlNodes = xmlNodeProp.SelectNodes(xmlNodeProp.Name);
                             Array pcs = Array.CreateInstance(propInfo.PropertyType.GetElementType(), xmlNodes.Count);
                             int i = 0;
@@ -258,9 +260,13 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                                 object val = null;
                                 if (xmlNodeTemp.InnerXml != NULL_VALUE)
                                 {
-                                    if (propInfo.PropertyType.IsEnum)
+                                    if (elementType.IsEnum)
                                     {
-                                        val = Enum.Parse(propInfo.PropertyType, xmlNodeTemp.InnerText);
+                                        val = Enum.Parse(elementType, xmlNodeTemp.InnerText);
+                                    }
+                                    else if (elementType == typeof(DateTime))
+                                    {
+                                        val = DateTime.FromOADate(Double.Parse(xmlNodeTemp.InnerText, CultureInfo.InvariantCulture));
                                     }
                                     else if (propIsOfPrimitiveType)
                                     {
@@ -283,7 +289,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                             {
                                 if (propInfo.PropertyType == typeof(DateTime))
                                 {
-                                    DateTime dt = DateTime.FromOADate(Double.Parse(xmlNodeProp.InnerText));
+                                    DateTime dt = DateTime.FromOADate(Double.Parse(xmlNodeProp.InnerText, CultureInfo.InvariantCulture));
                                     propInfo.SetValue(res, dt, null);
                                 }
                                 else

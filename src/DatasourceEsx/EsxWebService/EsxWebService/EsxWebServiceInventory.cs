@@ -816,7 +816,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             object retValue = ((EsxWebService)this.EsxWebService).GetDynamicProperty(morVM, "config.hardware.device");
             Vim25Api.VirtualDevice[] devices = retValue as Vim25Api.VirtualDevice[];
             string macs = "";
-            foreach (Vim25Api.VirtualDevice device in devices)
+            foreach (Vim25Api.VirtualDevice device in devices ?? new Vim25Api.VirtualDevice[0])
             {
                 // obtain all network cards
                 if (device is Vim25Api.VirtualEthernetCard)

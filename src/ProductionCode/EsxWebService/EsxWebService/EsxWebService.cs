@@ -23,7 +23,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
         public EsxWebService()
         {
-            // Resolve "Could not establish secure channel for SSL/TLS" exception
+            // Accept only the server certificates that validate; one handler serves every instance
+            ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(OnServerCertificateValidation);
             ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(OnServerCertificateValidation);
         }
 
@@ -91,7 +92,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             // Disconnect, and remove the session, from the ESX server
             try
             {
-                if (VimService != null)
+                if (VimService != null && ServiceContent != null)
                 {
                     VimService.Logout(ServiceContent.sessionManager);
                 }
@@ -157,9 +158,9 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             return UserSession.loginTime;
         }
 
-        bool OnServerCertificateValidation(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        static bool OnServerCertificateValidation(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         VimService IEsxWebServicePrivate.VimService

@@ -88,6 +88,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 new SelectionSpec { name = tspecFolder.name }, 
                 new SelectionSpec { name = tspecDatacenter1.name }, 
                 new SelectionSpec { name = tspecDatacenter2.name }, 
+                new SelectionSpec { name = tspecDatacenter3.name }, 
+                new SelectionSpec { name = tspecDatacenter4.name }, 
                 new SelectionSpec { name = tspecComputeResource1.name }, 
                 new SelectionSpec { name = tspecComputeResource2.name } 
             };

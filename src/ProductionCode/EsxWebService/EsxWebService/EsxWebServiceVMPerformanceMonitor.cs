@@ -28,6 +28,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         private DatacenterInventoryItemsVM monitoredVMs;
         private PerfQuerySpec[] perfQuerySpecs;
         private Dictionary<int, PerfCounterInfo> counterInfoByKey;
+        // Held while the VMs, query specs and counters above are set or used together
+        private readonly object monitoringLock = new object();
 
         public EsxWebServiceVMPerformanceMonitor(IEsxWebServicePrivate esxWebService)
         {
@@ -76,23 +78,26 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 throw new ApplicationException(String.Format("The virtual machine \"{0}\" does not exist.", missingMorId));
             }
 
-            // Match the counters added to ESX's counter keys
-            counterInfoByKey = EsxWebService.GetPerformanceMonitorCounters()
-                                            .Where(pci => PerformanceCounters.ContainsKey(CreatePerformanceCounterHash(pci.groupInfo.key, pci.nameInfo.key, pci.statsType, pci.rollupType)))
-                                            .ToDictionary(pci => pci.key);
+            lock (monitoringLock)
+            {
+                // Match the counters added to ESX's counter keys
+                counterInfoByKey = EsxWebService.GetPerformanceMonitorCounters()
+                                                .Where(pci => PerformanceCounters.ContainsKey(CreatePerformanceCounterHash(pci.groupInfo.key, pci.nameInfo.key, pci.statsType, pci.rollupType)))
+                                                .ToDictionary(pci => pci.key);
 
-            // Query, for each VM, the metrics that it has for those counters
-            perfQuerySpecs = vms.Values.Select(vm => new PerfQuerySpec
-                                        {
-                                            entity = vm.InventoryItem,
-                                            metricId = EsxWebService.GetPerformanceMetricIdsForVirtualMachine(vm.InventoryItem, null, RealTimeIntervalId)
-                                                                    .Where(metricId => counterInfoByKey.ContainsKey(metricId.counterId)).ToArray(),
-                                            intervalId = RealTimeIntervalId,
-                                            intervalIdSpecified = true,
-                                            maxSample = 1,
-                                            maxSampleSpecified = true
-                                        }).ToArray();
-            monitoredVMs = vms;
+                // Query, for each VM, the metrics that it has for those counters
+                perfQuerySpecs = vms.Values.Select(vm => new PerfQuerySpec
+                                            {
+                                                entity = vm.InventoryItem,
+                                                metricId = EsxWebService.GetPerformanceMetricIdsForVirtualMachine(vm.InventoryItem, null, RealTimeIntervalId)
+                                                                        .Where(metricId => counterInfoByKey.ContainsKey(metricId.counterId)).ToArray(),
+                                                intervalId = RealTimeIntervalId,
+                                                intervalIdSpecified = true,
+                                                maxSample = 1,
+                                                maxSampleSpecified = true
+                                            }).ToArray();
+                monitoredVMs = vms;
+            }
 
             monitoringTimer = new Timer(OnMonitoringTimer, null, 0, RealTimeIntervalId * 1000);
         }
@@ -110,7 +115,11 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         {
             try
             {
-                string xml = GetPerformanceXml(monitoredVMs, EsxWebService.QueryPerformance(perfQuerySpecs), counterInfoByKey);
+                string xml;
+                lock (monitoringLock)
+                {
+                    xml = GetPerformanceXml(monitoredVMs, EsxWebService.QueryPerformance(perfQuerySpecs), counterInfoByKey);
+                }
                 if (ExternalEventHandler != null)
                 {
                     ExternalEventHandler.OnVMPerformanceValuesUpdated(xml);

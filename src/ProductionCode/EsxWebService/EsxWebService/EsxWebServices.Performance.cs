@@ -81,7 +81,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         {
             XmlNode xmlNodeValue = doc.CreateElement("Value");
             xmlMetricNode.AppendChild(xmlNodeValue);
-            xmlNodeValue.InnerText = metricValue.ToString();
+            xmlNodeValue.InnerText = metricValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             if (instance != "")
             {
