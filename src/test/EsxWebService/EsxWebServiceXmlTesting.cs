@@ -209,7 +209,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                                 xmlNodeProp.AppendChild(xmlNodePropArray);
                                 if (propIsOfPrimitiveType)
                                 {
-                                    if (propInfo.PropertyType.GetElementType() == typeof(DateTime))
+                                    if (elementType == typeof(DateTime))
                                     {
                                         xmlNodePropArray.InnerText = ((DateTime)arrayItem).ToOADate().ToString(CultureInfo.InvariantCulture);
                                     }
@@ -253,7 +253,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                             Type elementType = propInfo.PropertyType.GetElementType();
                             bool propIsOfPrimitiveType = elementType.IsPrimitive || elementType == typeof(string);
                             XmlNodeList xmlNodes = xmlNodeProp.SelectNodes(xmlNodeProp.Name);
-                            Array pcs = Array.CreateInstance(propInfo.PropertyType.GetElementType(), xmlNodes.Count);
+                            Array pcs = Array.CreateInstance(elementType, xmlNodes.Count);
                             int i = 0;
                             foreach (XmlNode xmlNodeTemp in xmlNodes)
                             {
