@@ -45,23 +45,23 @@ namespace LorleFen.Shared.Common
         
         public static IQTraceFile GetTraceFile(string traceName)
         {
-            IQTraceFile syvetoTraceFile;
+            IQTraceFile traceFile;
             lock (locker)
             {
-                syvetoTraceFile = QSingleton<QTrace>.Instance.GetTraceFileByName(Assembly.GetCallingAssembly(), traceName);
+                traceFile = QSingleton<QTrace>.Instance.GetTraceFileByName(Assembly.GetCallingAssembly(), traceName);
             }
-            return syvetoTraceFile;
+            return traceFile;
         }
 
         public IQTraceFile GetTraceFileByName(Assembly callingAssembly, string traceName)
         {
-            QTraceFile syvetoTraceFile;
-            if (!traceFiles.TryGetValue(traceName, out syvetoTraceFile))
+            QTraceFile traceFile;
+            if (!traceFiles.TryGetValue(traceName, out traceFile))
             {
-                syvetoTraceFile = new QTraceFile(this, traceName);
-                traceFiles.Add(traceName, syvetoTraceFile);
+                traceFile = new QTraceFile(this, traceName);
+                traceFiles.Add(traceName, traceFile);
 
-                SetTraceFileDefaultPath(callingAssembly, syvetoTraceFile);
+                SetTraceFileDefaultPath(callingAssembly, traceFile);
 
                 // If the trace file path has already been set up then update this
                 // new trace file's location.
@@ -70,10 +70,10 @@ namespace LorleFen.Shared.Common
                     UpdateTraceFilesPath(callingAssembly, this.tracePath, this.traceFileName);
                 }
 
-                syvetoTraceFile.Enabled = this.tracingEnabled;
+                traceFile.Enabled = this.tracingEnabled;
             }
 
-            return syvetoTraceFile;
+            return traceFile;
         }
 
         private bool GetTracingEnabled()
@@ -84,9 +84,9 @@ namespace LorleFen.Shared.Common
         private void SetTracingEnabled(bool value)
         {
             this.tracingEnabled = value;
-            foreach (QTraceFile syvetoTraceFile in this.traceFiles.Values)
+            foreach (QTraceFile traceFile in this.traceFiles.Values)
             {
-                syvetoTraceFile.Enabled = this.tracingEnabled;
+                traceFile.Enabled = this.tracingEnabled;
             }
         }
 
@@ -121,7 +121,7 @@ namespace LorleFen.Shared.Common
             this.tracePath = directory;
             this.traceFileName = traceFileName;
 
-            foreach (QTraceFile syvetoTraceFile in traceFiles.Values)
+            foreach (QTraceFile traceFile in traceFiles.Values)
             {
                 string shortTraceFileName;
                 if (traceFileName != "")
@@ -130,9 +130,9 @@ namespace LorleFen.Shared.Common
                 }
                 else
                 {
-                    shortTraceFileName = Path.GetFileName(syvetoTraceFile.FileName);
+                    shortTraceFileName = Path.GetFileName(traceFile.FileName);
                 }
-                syvetoTraceFile.FileName = Path.Combine(directory, shortTraceFileName);
+                traceFile.FileName = Path.Combine(directory, shortTraceFileName);
             }
         }
 

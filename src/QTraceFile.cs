@@ -8,11 +8,11 @@ namespace LorleFen.Shared.Common
     internal class QTraceFile : IQTraceFile
     {
         // One lock for every trace file: they may share one file
-        static object o = new object();
+        static object fileLock = new object();
 
-		public QTraceFile(QTrace syvetoTrace, string name)
+		public QTraceFile(QTrace qTrace, string name)
 		{
-			this.syvetoTrace = syvetoTrace;
+			this.qTrace = qTrace;
 			this.name = name;
 		}
 
@@ -43,7 +43,7 @@ namespace LorleFen.Shared.Common
             // Always do the trace in a thread safe way, i.e. let other traces on other threads
             // finish before adding a new trace
 
-            lock(o)
+            lock(fileLock)
             {
                 fileStream = File.Open(this.fileName,
                     FileMode.Append,
@@ -116,7 +116,7 @@ namespace LorleFen.Shared.Common
             Log(msg, includeThreadInfo);
         }
 
-		private QTrace syvetoTrace;
+		private QTrace qTrace;
 		private string name;
 		private string fileName = "";
 		private bool enabled = false;
