@@ -32,10 +32,10 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         /// and selects the given properties of objects of the given type
         /// </summary>
         public static PropertyFilterSpec
-                            CreatePropertyFilterSpecArray(this EsxWebService esxWebService,
-                                                          ManagedObjectReference morToStartTraversalFrom,
-                                                          EsxWebServiceConstants.ManagedObjectReferenceType managedObjectReferenceType,
-                                                          string[] propertySpecPath)
+                            CreatePropertyFilterSpec(this EsxWebService esxWebService,
+                                                     ManagedObjectReference morToStartTraversalFrom,
+                                                     EsxWebServiceConstants.ManagedObjectReferenceType managedObjectReferenceType,
+                                                     string[] propertySpecPath)
         {
             // Traversal spec from data source object to Datacenter object.
             TraversalSpec tspecDatacenter1 = CreateTraversalSpec(name: "TraverseDC1",
@@ -129,12 +129,9 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             propSpec.pathSet = propertySpecPath;
 
             // List of properties that match the specified path set
-            PropertyFilterSpec[] propFilterSpecArray = new PropertyFilterSpec[] { 
-                                                            new PropertyFilterSpec {
-                                                                propSet = new PropertySpec[] { propSpec },
-                                                                objectSet = new ObjectSpec[] { objSpec } }};
-
-            return propFilterSpecArray[0];
+            return new PropertyFilterSpec {
+                           propSet = new PropertySpec[] { propSpec },
+                           objectSet = new ObjectSpec[] { objSpec } };
         }
     }   // class
 }       // namespace

@@ -200,7 +200,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 /**************************************************************/
                 // Folder (see property collector list: http://www.vmware.com/support/developer/converter-sdk/conv51_apireference/property_collector.html)
                 string[] folderPropertySpec = new string[] { NamePropertyName, ParentPropertyName };
-                Vim25Api.PropertyFilterSpec propertyFilterSpecFolder = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, null, EsxWebServiceConstants.ManagedObjectReferenceType.Folder, folderPropertySpec);
+                Vim25Api.PropertyFilterSpec propertyFilterSpecFolder = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, null, EsxWebServiceConstants.ManagedObjectReferenceType.Folder, folderPropertySpec);
                 Vim25Api.ObjectContent[] folders = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpecFolder }); ;
                 return folders;
                 /**************************************************************/
@@ -238,7 +238,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 // Get all resource pools from Datacenter 
                 System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
 
-                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.ResourcePool, propertySpecPath);
+                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.ResourcePool, propertySpecPath);
 
                 Vim25Api.ObjectContent[] rps = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
                     xmlHtmlDoc.AppendObjectContentArray(rps, datacenterNode);
@@ -258,7 +258,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
                 // Return List of Datacenters with Name and Parent properties
                 string[] datacenterPropertySpec = new string[] { NamePropertyName, ParentPropertyName };
-                Vim25Api.PropertyFilterSpec propertyFilterSpecDatacenter = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, this.EsxWebService.ServiceContent.rootFolder, EsxWebServiceConstants.ManagedObjectReferenceType.Datacenter, datacenterPropertySpec);
+                Vim25Api.PropertyFilterSpec propertyFilterSpecDatacenter = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, this.EsxWebService.ServiceContent.rootFolder, EsxWebServiceConstants.ManagedObjectReferenceType.Datacenter, datacenterPropertySpec);
                 Vim25Api.ObjectContent[] datacenters = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpecDatacenter });
                 return datacenters.OrderBy(datacenter => (datacenter.propSet.Length == 0) ? "" : datacenter.propSet[0].val.ToString()).ToArray();
                 /**************************************************************/
@@ -268,7 +268,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         {
             /**************************************************************/
 
-            Vim25Api.PropertyFilterSpec propertyFilterSpecDatacenter = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, this.EsxWebService.ServiceContent.rootFolder, EsxWebServiceConstants.ManagedObjectReferenceType.Datacenter, propertySpecPath);
+            Vim25Api.PropertyFilterSpec propertyFilterSpecDatacenter = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, this.EsxWebService.ServiceContent.rootFolder, EsxWebServiceConstants.ManagedObjectReferenceType.Datacenter, propertySpecPath);
             Vim25Api.ObjectContent[] datacenters = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpecDatacenter });
             datacenters = datacenters.OrderBy(datacenter => (datacenter.propSet.Length == 0) ? "" : datacenter.propSet[0].val.ToString()).ToArray();
             // return Xml that has the datacenters
@@ -299,7 +299,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 // Get all datastores from Datacenter 
                 System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
 
-                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.Datastore, propertySpecPath);
+                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.Datastore, propertySpecPath);
 
                 Vim25Api.ObjectContent[] datastores = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
                 xmlHtmlDoc.AppendObjectContentArray(datastores, datacenterNode);
@@ -323,7 +323,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 // Get all hosts from Datacenter 
                 System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
 
-                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.HostSystem, propertySpecPath);
+                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.HostSystem, propertySpecPath);
 
                 Vim25Api.ObjectContent[] hosts = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
                 xmlHtmlDoc.AppendObjectContentArray(hosts, datacenterNode);
@@ -347,7 +347,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 // Get all networks from Datacenter 
                 System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
                  
-                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.Network, propertySpecPath);
+                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.Network, propertySpecPath);
              
                 Vim25Api.ObjectContent[] networks = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
                 xmlHtmlDoc.AppendObjectContentArray(networks, datacenterNode);
@@ -557,7 +557,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
                 // their parent value and VM objects have been obtained - we will insert the VMs at this point
                 propertySpecPath = AddParentPropertyToSpecPathArray(propertySpecPath);
-                Vim25Api.PropertyFilterSpec propertyFilterSpecVmFromDatacenter = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, null, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, propertySpecPath);
+                Vim25Api.PropertyFilterSpec propertyFilterSpecVmFromDatacenter = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, null, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, propertySpecPath);
                 Vim25Api.ObjectContent[] virtualMachines = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpecVmFromDatacenter });
                 if (!includeTemplateVMs)
                 {
@@ -707,7 +707,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 // Get all VMs from Datacenter 
                 System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
 
-                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, propertySpecPath);
+                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, propertySpecPath);
 
                 Vim25Api.ObjectContent[] virtualMachines = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
                 if (!includeTemplateVMs)
@@ -745,7 +745,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
-                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpecArray(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, new string[] { NamePropertyName });
+                Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, new string[] { NamePropertyName });
                 Vim25Api.ObjectContent[] vms = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec }); ;
 
                 foreach (Vim25Api.ObjectContent vm in vms)
