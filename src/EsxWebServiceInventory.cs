@@ -231,21 +231,21 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             // return XML:  Datacenter > Resource pools
             Vim25Api.ObjectContent[] datacenters = GetAllDataCenters();
 
-            EsxWebServiceXmlInventory xmlHtmlDoc = new EsxWebServiceXmlInventory();
+            EsxWebServiceXmlInventory xmlInventory = new EsxWebServiceXmlInventory();
 
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
                 // Get all resource pools from Datacenter 
-                System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
+                System.Xml.XmlNode datacenterNode = xmlInventory.AppendDatacenter(datacenter);
 
                 Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.ResourcePool, propertySpecPath);
 
                 Vim25Api.ObjectContent[] rps = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
-                    xmlHtmlDoc.AppendObjectContentArray(rps, datacenterNode);
+                    xmlInventory.AppendObjectContentArray(rps, datacenterNode);
             }
             /**************************************************************/
 
-            return xmlHtmlDoc.ToXmlString();
+            return xmlInventory.ToXmlString();
         }
 
         /// <summary>
@@ -292,21 +292,21 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             // return XML:  Datacenter > Datastore
             Vim25Api.ObjectContent[] datacenters = GetAllDataCenters();
 
-            EsxWebServiceXmlInventory xmlHtmlDoc = new EsxWebServiceXmlInventory();
+            EsxWebServiceXmlInventory xmlInventory = new EsxWebServiceXmlInventory();
 
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
                 // Get all datastores from Datacenter 
-                System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
+                System.Xml.XmlNode datacenterNode = xmlInventory.AppendDatacenter(datacenter);
 
                 Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.Datastore, propertySpecPath);
 
                 Vim25Api.ObjectContent[] datastores = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
-                xmlHtmlDoc.AppendObjectContentArray(datastores, datacenterNode);
+                xmlInventory.AppendObjectContentArray(datastores, datacenterNode);
             }
             /**************************************************************/
 
-            return xmlHtmlDoc.ToXmlString();
+            return xmlInventory.ToXmlString();
         }
 
             public string CollectSelectedMetricsFromAllHosts(string[] propertySpecPath)
@@ -316,21 +316,21 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             // return XML:  Datacenter > Hosts 
            Vim25Api.ObjectContent[] datacenters = GetAllDataCenters();
 
-            EsxWebServiceXmlInventory xmlHtmlDoc = new EsxWebServiceXmlInventory();
+            EsxWebServiceXmlInventory xmlInventory = new EsxWebServiceXmlInventory();
 
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
                 // Get all hosts from Datacenter 
-                System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
+                System.Xml.XmlNode datacenterNode = xmlInventory.AppendDatacenter(datacenter);
 
                 Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.HostSystem, propertySpecPath);
 
                 Vim25Api.ObjectContent[] hosts = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
-                xmlHtmlDoc.AppendObjectContentArray(hosts, datacenterNode);
+                xmlInventory.AppendObjectContentArray(hosts, datacenterNode);
             }
             /**************************************************************/
 
-            return xmlHtmlDoc.ToXmlString();
+            return xmlInventory.ToXmlString();
         }
 
         public string CollectSelectedMetricsFromAllNetworks(string[] propertySpecPath)
@@ -340,21 +340,21 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             // return XML:  Datacenter > Networks
             Vim25Api.ObjectContent[] datacenters = GetAllDataCenters();
 
-            EsxWebServiceXmlInventory xmlHtmlDoc = new EsxWebServiceXmlInventory();
+            EsxWebServiceXmlInventory xmlInventory = new EsxWebServiceXmlInventory();
 
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
                 // Get all networks from Datacenter 
-                System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
+                System.Xml.XmlNode datacenterNode = xmlInventory.AppendDatacenter(datacenter);
                  
                 Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.Network, propertySpecPath);
              
                 Vim25Api.ObjectContent[] networks = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
-                xmlHtmlDoc.AppendObjectContentArray(networks, datacenterNode);
+                xmlInventory.AppendObjectContentArray(networks, datacenterNode);
             }
             /**************************************************************/
 
-            return xmlHtmlDoc.ToXmlString();
+            return xmlInventory.ToXmlString();
         }
 
         #region Get properties
@@ -700,12 +700,12 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
             Vim25Api.ObjectContent[] datacenters = GetAllDataCenters();
 
-            EsxWebServiceXmlInventory xmlHtmlDoc = new EsxWebServiceXmlInventory();
+            EsxWebServiceXmlInventory xmlInventory = new EsxWebServiceXmlInventory();
 
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
                 // Get all VMs from Datacenter 
-                System.Xml.XmlNode datacenterNode = xmlHtmlDoc.AppendDatacenter(datacenter);
+                System.Xml.XmlNode datacenterNode = xmlInventory.AppendDatacenter(datacenter);
 
                 Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, propertySpecPath);
 
@@ -716,11 +716,11 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                     virtualMachines = ExcludeVirtualMachineTemplates(virtualMachines);
                 }
 
-                xmlHtmlDoc.AppendObjectContentArray(virtualMachines, datacenterNode);
+                xmlInventory.AppendObjectContentArray(virtualMachines, datacenterNode);
             }
             /**************************************************************/
 
-            return xmlHtmlDoc.ToXmlString();
+            return xmlInventory.ToXmlString();
         }
 
         /// <summary>
