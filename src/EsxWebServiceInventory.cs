@@ -54,8 +54,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
         public Vim25Api.ManagedObjectReference FindByInventoryPath(string inventoryPath)
         {
-            Vim25Api.ManagedObjectReference managedObjectReference = this.EsxWebService.VimService.FindByInventoryPath(this.EsxWebService.ServiceContent.searchIndex, inventoryPath);
-            return managedObjectReference;
+            return this.EsxWebService.VimService.FindByInventoryPath(this.EsxWebService.ServiceContent.searchIndex, inventoryPath);
         }
 
         public string FindByInventoryPathAndReturnMorId(string inventoryPath)
@@ -201,8 +200,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 // Folder (see property collector list: http://www.vmware.com/support/developer/converter-sdk/conv51_apireference/property_collector.html)
                 string[] folderPropertySpec = new string[] { NamePropertyName, ParentPropertyName };
                 Vim25Api.PropertyFilterSpec propertyFilterSpecFolder = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, null, EsxWebServiceConstants.ManagedObjectReferenceType.Folder, folderPropertySpec);
-                Vim25Api.ObjectContent[] folders = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpecFolder }); ;
-                return folders;
+                return this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpecFolder });
                 /**************************************************************/
         }
 
@@ -277,7 +275,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
                 // Create Datacenter node, define node's xml attribute names and values
-                XmlNode datacenterNode = xmlInventory.AppendDatacenter(datacenter);
+                xmlInventory.AppendDatacenter(datacenter);
             }
             /**************************************************************/
 
@@ -746,7 +744,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             foreach (Vim25Api.ObjectContent datacenter in datacenters)
             {
                 Vim25Api.PropertyFilterSpec propertyFilterSpec = EsxWebServiceBuilder.CreatePropertyFilterSpec(this.EsxWebService, datacenter.obj, EsxWebServiceConstants.ManagedObjectReferenceType.VirtualMachine, new string[] { NamePropertyName });
-                Vim25Api.ObjectContent[] vms = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec }); ;
+                Vim25Api.ObjectContent[] vms = this.EsxWebService.VimService.RetrieveProperties(this.EsxWebService.ServiceContent.propertyCollector, new Vim25Api.PropertyFilterSpec[] { propertyFilterSpec });
 
                 foreach (Vim25Api.ObjectContent vm in vms)
                 {
@@ -770,12 +768,12 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
         public Vim25Api.ManagedObjectReference GetVMByIP(string ipaddress)
         {
-            return ((EsxWebService)this.EsxWebService).VimService.FindByIp(((EsxWebService)this.EsxWebService).ServiceContent.searchIndex, null, ipaddress, true);
+            return this.EsxWebService.VimService.FindByIp(this.EsxWebService.ServiceContent.searchIndex, null, ipaddress, true);
         }
 
         public Vim25Api.ManagedObjectReference GetVMByDNS(string dnsName)
         {
-            return ((EsxWebService)this.EsxWebService).VimService.FindByDnsName(((EsxWebService)this.EsxWebService).ServiceContent.searchIndex, null, dnsName, true);
+            return this.EsxWebService.VimService.FindByDnsName(this.EsxWebService.ServiceContent.searchIndex, null, dnsName, true);
         }
 
         public string GetIpAddressForVM(Vim25Api.ManagedObjectReference morVM)
@@ -792,7 +790,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
         public Vim25Api.ResourceConfigSpec GetResourceConfigSpecForVM(Vim25Api.ManagedObjectReference morVM)
         {
-            return (Vim25Api.ResourceConfigSpec)((EsxWebService)this.EsxWebService).GetDynamicProperty(morVM, "resourceConfig");
+            return (Vim25Api.ResourceConfigSpec)this.EsxWebService.GetDynamicProperty(morVM, "resourceConfig");
         }
 
         public bool VirtualMachineExists(string morId)
@@ -813,7 +811,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         public string GetMacAddressesOfVirtualMachine(Vim25Api.ManagedObjectReference morVM)
         {
             // obtain the network ethernet cards
-            object retValue = ((EsxWebService)this.EsxWebService).GetDynamicProperty(morVM, "config.hardware.device");
+            object retValue = this.EsxWebService.GetDynamicProperty(morVM, "config.hardware.device");
             Vim25Api.VirtualDevice[] devices = retValue as Vim25Api.VirtualDevice[];
             string macs = "";
             foreach (Vim25Api.VirtualDevice device in devices ?? new Vim25Api.VirtualDevice[0])
