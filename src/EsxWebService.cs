@@ -189,9 +189,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
 
         PerfCounterInfo[] IEsxWebServicePrivate.GetPerformanceMonitorCounters()
         {
-            PerfCounterInfo[] perfCounterInfoArray = (PerfCounterInfo[])
-                                                        GetDynamicProperty(PerformanceManager, "perfCounter");
-            return perfCounterInfoArray;
+            return (PerfCounterInfo[])GetDynamicProperty(PerformanceManager, "perfCounter");
         }
 
         PerfMetricId[] IEsxWebServicePrivate.GetPerformanceMetricIdsForVirtualMachine(ManagedObjectReference morVM,
@@ -291,9 +289,8 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                     {
                         QTraceFile.AddMessage(message);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string msg = ex.Message;
                         // Do nothing
                     }
                 }

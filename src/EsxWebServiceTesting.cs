@@ -486,9 +486,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                         }
                     }
 
-                    string perfXml = vmPerfMonitor.GetPerformanceXml(vms, perfEntityMetricBaseArray, esxPerfCounterInfoHash);
-                    
-                    return perfXml;
+                    return vmPerfMonitor.GetPerformanceXml(vms, perfEntityMetricBaseArray, esxPerfCounterInfoHash);
                     
                 default:
 
@@ -588,9 +586,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             string fileName = Path.Combine(TestDataFolder, "EsxPerfCounterInfo.xml");
 
             string xml = File.ReadAllText(fileName);
-            PerfCounterInfo[] perfCounterInfoArray = new EsxWebServiceXmlTesting().XmlToPerfCounterInfoArray(xml);
-            
-            return perfCounterInfoArray;
+            return new EsxWebServiceXmlTesting().XmlToPerfCounterInfoArray(xml);
         }
 
         private static PerfMetricId[] CreateEsxPerformanceMonitorMetrics()
@@ -598,9 +594,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             string fileName = Path.Combine(TestDataFolder, "EsxPerfMetricIds.xml");
 
             string xml = File.ReadAllText(fileName);
-            PerfMetricId[] perfMetricIdArray = new EsxWebServiceXmlTesting().XmlToPerfMetricIdArray(xml);
-
-            return perfMetricIdArray;
+            return new EsxWebServiceXmlTesting().XmlToPerfMetricIdArray(xml);
         }
                 
         #endregion

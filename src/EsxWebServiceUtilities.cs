@@ -47,8 +47,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             propFilterSpecArray[0].objectSet[0].obj = mobj;
             propFilterSpecArray[0].objectSet[0].skip = false;
 
-            ObjectContent[] ocary = vimService.RetrieveProperties(collectorToUse, propFilterSpecArray);
-            return ocary;
+            return vimService.RetrieveProperties(collectorToUse, propFilterSpecArray);
         }   // EsxWebServiceUtilities.GetObjectProperties()
 
         /// <summary>
@@ -73,10 +72,9 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 if (propertySetArray != null)
                 {
                     DynamicProperty dp = propertySetArray[0];
-                    object controlVersion = dp.val;
-                    string typename = controlVersion.GetType().FullName;       // e.g. vim.Int64
+                    string typename = dp.val.GetType().FullName;       // e.g. vim.Int64
 
-                    dynamicPropertyValue = controlVersion;
+                    dynamicPropertyValue = dp.val;
                 }
             }
             return dynamicPropertyValue;

@@ -120,9 +120,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                 ManagedObjectReference[] mors = (ManagedObjectReference[])dynamicProperty.val;
 
                 //perform aggregate of value
-                string values = mors.Aggregate(string.Empty, (csv, mor) => { return csv += (csv.Length > 0 ? "," : "") + mor.Value; });
-
-                propValue = values;
+                propValue = mors.Aggregate(string.Empty, (csv, mor) => { return csv += (csv.Length > 0 ? "," : "") + mor.Value; });
             }
 
             AppendProperty(objectContentNode, propName, propType, propValue);
@@ -175,9 +173,6 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
             {
                 File.Delete(fileName);
             }
-
-            StringBuilder sb = new StringBuilder();
-            TextWriter textWriter = new StringWriter(sb);
 
             using (XmlTextWriter xmlTextWriter = new XmlTextWriter(fileName, Encoding.UTF8))
             {

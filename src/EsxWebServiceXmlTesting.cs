@@ -237,8 +237,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
         private object XmlToObjectProperties(XmlNode xmlNode)
         {
             Type type = GetTypeInformationFromXmlNode(xmlNode);
-            object res = null;
-            res = Activator.CreateInstance(type);
+            object res = Activator.CreateInstance(type);
 
             PropertyInfo[] propInfos = res.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
             foreach (PropertyInfo propInfo in propInfos)
