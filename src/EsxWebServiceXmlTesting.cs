@@ -252,7 +252,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                             Type elementType = propInfo.PropertyType.GetElementType();
                             bool propIsOfPrimitiveType = elementType.IsPrimitive || elementType == typeof(string);
                             XmlNodeList xmlNodes = xmlNodeProp.SelectNodes(xmlNodeProp.Name);
-                            Array pcs = Array.CreateInstance(elementType, xmlNodes.Count);
+                            Array array = Array.CreateInstance(elementType, xmlNodes.Count);
                             int i = 0;
                             foreach (XmlNode xmlNodeTemp in xmlNodes)
                             {
@@ -269,7 +269,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                                     }
                                     else if (propIsOfPrimitiveType)
                                     {
-                                        val = Convert.ChangeType(xmlNodeTemp.InnerText, propInfo.PropertyType.GetElementType());
+                                        val = Convert.ChangeType(xmlNodeTemp.InnerText, elementType);
                                     }
                                     else
                                     {
@@ -277,10 +277,10 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                                     }
                                 }
 
-                                pcs.SetValue(val, i);
+                                array.SetValue(val, i);
                                 ++i;
                             }
-                            propInfo.SetValue(res, pcs, null);
+                            propInfo.SetValue(res, array, null);
                         }
                         else if (propInfo.PropertyType.IsPrimitive || propInfo.PropertyType == typeof(string) || propInfo.PropertyType == typeof(DateTime))
                         {
