@@ -630,7 +630,7 @@ namespace LorleFen.Spotlight.DatasourceEsx.EsxWebService
                                 {
                                     if (parentOfVM.ParentNode.Name.Equals(EsxWebServiceConstants.ManagedObjectReferenceType.Datacenter.ToString(), StringComparison.InvariantCultureIgnoreCase))
                                     {
-                                        virtualMachineInventoryPath = "vm/" + virtualMachineInventoryPath;
+                                        virtualMachineInventoryPath = EsxWebServiceConstants.DatacenterVmFolderName + "/" + virtualMachineInventoryPath;
                                     }
                                     else
                                     {
